@@ -7,13 +7,13 @@ using System.ServiceProcess;
 using System.ServiceModel;
 using System.Configuration;
 using NCKO;
-using NCKO.ko;
 using Lucene.Net.Search;
 using Lucene.Net.Index;
 using Lucene.Net.Analysis;
 using Lucene.Net.Documents;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Analysis.Standard;
+using Lucene.Net.Util;
 using System.Data;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -26,8 +26,8 @@ namespace NCIndex
     public class IndexManager : ServiceBase
     {
         public static string INDEX_DIRlistings = @"E:\index_active_full\";
-        private static FileInfo INDEX_DIRagents = new FileInfo(@"E:\index_agents");
-        private static FileInfo INDEX_DIRoffices = new FileInfo(@"E:\index_offices");
+        internal static DirectoryInfo INDEX_DIRagents = new DirectoryInfo(@"E:\index_agents");
+        internal static DirectoryInfo INDEX_DIRoffices = new DirectoryInfo(@"E:\index_offices");
         private static Dictionary<string, string> PropertyTypes = new Dictionary<string, string>();
         private static Dictionary<string, string> forcedincludes = new Dictionary<string, string>();
         private static List<string> forcedincludesNoDesc = new List<string>();
@@ -50,8 +50,8 @@ namespace NCIndex
         public static Dictionary<string, string> CityStateZips = new Dictionary<string, string>();
         public static List<string> CityState = new List<string>();
         public static ServiceHost serviceHost;
-        private static Dictionary<string, IndexReader> Readers = new Dictionary<string, IndexReader>();
-        private static Dictionary<string, Queue<Searcher>> SearchersQueus = new Dictionary<string, Queue<Searcher>>();
+        internal static Dictionary<string, IndexReader> Readers = new Dictionary<string, IndexReader>();
+        internal static Dictionary<string, Queue<IndexSearcher>> SearchersQueus = new Dictionary<string, Queue<IndexSearcher>>();
 
         private Thread tUpdate = null;
         bool stopped = false;
@@ -72,7 +72,8 @@ namespace NCIndex
                 nettbinding.Security.Mode = SecurityMode.None;
                 nettbinding.ReceiveTimeout = new TimeSpan(1, 0, 0, 0);
                 nettbinding.SendTimeout = new TimeSpan(1, 0, 0, 0);
-                nettbinding.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
+                if (nettbinding.ReliableSession != null)
+                    nettbinding.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
                 nettbinding.MaxReceivedMessageSize = System.Int32.MaxValue;
                 nettbinding.ReaderQuotas = new System.Xml.XmlDictionaryReaderQuotas();
                 nettbinding.ReaderQuotas.MaxStringContentLength = System.Int32.MaxValue;
@@ -98,8 +99,8 @@ namespace NCIndex
                 {
                     EventLog.WriteEntry("Application Error", "NC Index - master role", EventLogEntryType.Error);
                     INDEX_DIRlistings = @"C:\IndexBase\index_active_full\";
-                    INDEX_DIRagents = new FileInfo(@"C:\IndexBase\index_agents");
-                    INDEX_DIRoffices = new FileInfo(@"C:\IndexBase\index_offices");
+                    INDEX_DIRagents = new DirectoryInfo(@"C:\IndexBase\index_agents");
+                    INDEX_DIRoffices = new DirectoryInfo(@"C:\IndexBase\index_offices");
                     (new Thread(new ThreadStart(Updater.Update))).Start();
                 }
 
@@ -546,11 +547,12 @@ namespace NCIndex
 
             Updater.stop = true;
         }
-        private static void AddRegionIDs(Dictionary<string, string> Listing)
+        internal static void AddRegionIDs(Dictionary<string, string> Listing)
         {
+            Listing["regionids"] = string.Join(" ", new string[] { "state_id", "region_city_id", "region_neighborhood_id", "region_zip_id" }.Where(Listing.ContainsKey).Select(key => Listing[key]));
         }
 
-        private static void LogToEventLog(Exception ex, EventLogEntryType et)
+        internal static void LogToEventLog(Exception ex, EventLogEntryType et)
         {
             EventLog.WriteEntry("Application Error", ex.Message + "\r\n" + ex.StackTrace, et);
         }
@@ -595,22 +597,22 @@ namespace NCIndex
             IndexReader indexreader;
             if (searchtype == "office")
             {
-                indexreader = IndexReader.Open(Lucene.Net.Store.FSDirectory.Open(INDEX_DIRoffices), true);
+                indexreader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(INDEX_DIRoffices));
             }
             else if (searchtype == "agent")
             {
-                indexreader = IndexReader.Open(Lucene.Net.Store.FSDirectory.Open(INDEX_DIRagents), true);
+                indexreader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(INDEX_DIRagents));
             }
             else if (stateid != "0")
             {
                 if (active != "1")
                 {
-                    indexreader = IndexReader.Open(Lucene.Net.Store.FSDirectory.Open(new FileInfo(INDEX_DIRlistings + stateabb + "_inactive")), true);
+                    indexreader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(new DirectoryInfo(INDEX_DIRlistings + stateabb + "_inactive")));
                     dbg += "index selected: " + INDEX_DIRlistings + stateabb + "_inactive (active:" + active + ", stateid:" + stateid + ")<br/>";
                 }
                 else
                 {
-                    indexreader = IndexReader.Open(Lucene.Net.Store.FSDirectory.Open(new FileInfo(INDEX_DIRlistings + stateabb + "_active")), true);
+                    indexreader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(new DirectoryInfo(INDEX_DIRlistings + stateabb + "_active")));
                     dbg += "index selected: " + INDEX_DIRlistings + stateabb + "_active (active:" + active + ", stateid:" + stateid + ")<br/>";
                 }
             }
@@ -618,22 +620,22 @@ namespace NCIndex
             {
                 if (active != "1")
                 {
-                    indexreader = IndexReader.Open(Lucene.Net.Store.FSDirectory.Open(new FileInfo(INDEX_DIRlistings + "all_inactive")), true);
+                    indexreader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(new DirectoryInfo(INDEX_DIRlistings + "all_inactive")));
                     dbg += "index selected: " + INDEX_DIRlistings + "all_inactive (active:" + active + ", stateid:" + stateid + ")<br/>";
                 }
                 else
                 {
-                    indexreader = IndexReader.Open(Lucene.Net.Store.FSDirectory.Open(new FileInfo(INDEX_DIRlistings + "all_active")), true);
+                    indexreader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(new DirectoryInfo(INDEX_DIRlistings + "all_active")));
                     dbg += "index selected: " + INDEX_DIRlistings + "all_active (active:" + active + ", stateid:" + stateid + ")<br/>";
                 }
             }
             if (indexreader == null)
                 return null;
 
-            Searcher searcher = new IndexSearcher(indexreader);
-            searcher.SetSimilarity(new Similarity());
-            Analyzer analyzer = new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_CURRENT);
-            QueryParser parser = new QueryParser("content", analyzer);
+            IndexSearcher searcher = new IndexSearcher(indexreader);
+            searcher.Similarity = new Similarity();
+            Analyzer analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
+            QueryParser parser = new QueryParser(LuceneVersion.LUCENE_48, "content", analyzer);
             Query textquery = null;
             BooleanQuery filterquery = new BooleanQuery();
             List<string> rangefields = new List<string>();
@@ -659,8 +661,8 @@ namespace NCIndex
                     if (value.Contains("_"))
                         value = value.Split(new char[] { '_' })[1];
                     dbg += "<br/>regionid:" + value + " (must)";
-                    QueryParser regionparser = new QueryParser("regionids", analyzer);
-                    filterquery.Add(regionparser.Parse(value), BooleanClause.Occur.MUST);
+                    QueryParser regionparser = new QueryParser(LuceneVersion.LUCENE_48, "regionids", analyzer);
+                    filterquery.Add(regionparser.Parse(value), Occur.MUST);
                     hasfilters = true;
                 }
                 else if (lkey == "regiontext")
@@ -668,10 +670,10 @@ namespace NCIndex
                     string regionwords = value.Replace(",", " ");
                     value = "\"" + value.Replace(",", "") + "\"~999";
                     dbg += "<br/>regiontext:" + value + " (must)";
-                    QueryParser regionparser = new QueryParser("regiontext", analyzer);
-                    filterquery.Add(regionparser.Parse(value), BooleanClause.Occur.SHOULD);
+                    QueryParser regionparser = new QueryParser(LuceneVersion.LUCENE_48, "regiontext", analyzer);
+                    filterquery.Add(regionparser.Parse(value), Occur.SHOULD);
                     dbg += "<br/>regiontext:" + value + " (must)";
-                    filterquery.Add(regionparser.Parse(regionwords), BooleanClause.Occur.MUST);
+                    filterquery.Add(regionparser.Parse(regionwords), Occur.MUST);
                     hasfilters = true;
                 }
                 else if (lkey == "listing_type")
@@ -681,16 +683,16 @@ namespace NCIndex
                         if (PropertyTypes.ContainsKey(value))
                             value = PropertyTypes[value];
                         dbg += "<br/>listing_type:" + value + " (must)";
-                        QueryParser typeparser = new QueryParser("listing_type", analyzer);
-                        filterquery.Add(typeparser.Parse(value), BooleanClause.Occur.MUST);
+                        QueryParser typeparser = new QueryParser(LuceneVersion.LUCENE_48, "listing_type", analyzer);
+                        filterquery.Add(typeparser.Parse(value), Occur.MUST);
                         hasfilters = true;
                     }
                 }
                 else if (lkey == "id")
                 {
                     dbg += "<br/>id:" + value + " (must dedicated)";
-                    QueryParser idparser = new QueryParser("id", analyzer);
-                    filterquery.Add(idparser.Parse("\"" + value + "\""), BooleanClause.Occur.MUST);
+                    QueryParser idparser = new QueryParser(LuceneVersion.LUCENE_48, "id", analyzer);
+                    filterquery.Add(idparser.Parse("\"" + value + "\""), Occur.MUST);
                     hasfilters = true;
                 }
                 else if (lkey.StartsWith("from_") || lkey.StartsWith("to_"))
@@ -714,15 +716,15 @@ namespace NCIndex
                             if (!float.TryParse(to, out tovalue))
                                 tovalue = 1e+13f;
                             dbg += "<br/>" + field + ":{" + from + " TO " + to + "} (must range)";
-                            filterquery.Add(NumericRangeQuery.NewFloatRange(field, fromvalue, tovalue, true, true), BooleanClause.Occur.MUST);
+                            filterquery.Add(NumericRangeQuery.NewSingleRange(field, fromvalue, tovalue, true, true), Occur.MUST);
                             hasfilters = true;
                         }
                     }
                 }
                 else if (key != "active")
                 {
-                    QueryParser fieldparser = new QueryParser(key, analyzer);
-                    filterquery.Add(fieldparser.Parse("\"" + value + "\""), BooleanClause.Occur.MUST);
+                    QueryParser fieldparser = new QueryParser(LuceneVersion.LUCENE_48, key, analyzer);
+                    filterquery.Add(fieldparser.Parse("\"" + value + "\""), Occur.MUST);
                     hasfilters = true;
                     dbg += "<br/>" + key + ":\"" + value + "\" (must)";
                 }
@@ -736,29 +738,29 @@ namespace NCIndex
             DateTime started = DateTime.Now;
             FilteredQuery filtered = null;
             if (textquery != null && hasfilters)
-                filtered = new FilteredQuery(textquery, new QueryFilter(filterquery));
+                filtered = new FilteredQuery(textquery, new QueryWrapperFilter(filterquery));
             else if (textquery == null)
-                filtered = new FilteredQuery(filterquery, new QueryFilter(filterquery));
+                filtered = new FilteredQuery(filterquery, new QueryWrapperFilter(filterquery));
 
             int collectorsize = page * perpage * 10;
             if (collectorsize > 10000 || collectorsize < 0)
                 collectorsize = 10000;
-            TopDocsCollector collector;
+            ITopDocsCollector collector;
             if (string.IsNullOrEmpty(sortby) || sortby == "relevancy")
             {
-                collector = TopScoreDocCollector.create(collectorsize, true);
+                collector = TopScoreDocCollector.Create(collectorsize, true);
             }
             else
             {
-                Sort sort = new Sort(new SortField(sortby.ToLower(), SortField.FLOAT, sortorder.ToLower().Trim().EndsWith("desc")));
-                collector = TopFieldCollector.create(sort, 1000, false, false, false, false);
+                Sort sort = new Sort(new SortField(sortby.ToLower(), SortFieldType.SINGLE, sortorder.ToLower().Trim().EndsWith("desc")));
+                collector = TopFieldCollector.Create(sort, 1000, false, false, false, false);
             }
             if (filtered != null)
                 searcher.Search(filtered, collector);
             else
                 searcher.Search(textquery, collector);
-            ScoreDoc[] hits = collector.TopDocs().scoreDocs;
-            int totalhits = collector.GetTotalHits();
+            ScoreDoc[] hits = collector.GetTopDocs().ScoreDocs;
+            int totalhits = collector.TotalHits;
             dbg += "<br/>==>dbug time:" + DateTime.Now.Subtract(started).TotalMilliseconds;
 
             DataTable meta = new DataTable();
@@ -786,29 +788,29 @@ namespace NCIndex
             {
                 DataRow row = results.NewRow();
                 results.Rows.Add(row);
-                int docid = hits[i].doc;
+                int docid = hits[i].Doc;
                 Document doc = searcher.Doc(docid);
-                System.Collections.IList docfields = doc.GetFields();
+                IList<IIndexableField> docfields = doc.Fields;
                 row["index"] = i;
-                row["relevancy"] = hits[i].score;
+                row["relevancy"] = hits[i].Score;
                 StringBuilder fields = new StringBuilder();
-                for (int f = 0; f < doc.GetFields().Count; f++)
+                for (int f = 0; f < doc.Fields.Count; f++)
                 {
                     Field field = (Field)docfields[f];
                     if (i < tohit)
                     {
                         fields.Append("\"");
-                        fields.Append(field.Name());
+                        fields.Append(field.Name);
                         fields.Append("\":\"");
-                        if (field.Name() == "price")
+                        if (field.Name == "price")
                         {
                             double price = 0d;
-                            double.TryParse(field.StringValue(), out price);
+                            double.TryParse(field.GetStringValue(), out price);
                             fields.Append(price);
                         }
                         else
                         {
-                            fields.Append(field.StringValue().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "&lsquo;").Replace("\r\n", "<br/>").Replace("\\r\\n", "<br/>").Replace("\n", "<br/>").Replace("\r", "<br/>"));
+                            fields.Append(field.GetStringValue().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "&lsquo;").Replace("\r\n", "<br/>").Replace("\\r\\n", "<br/>").Replace("\n", "<br/>").Replace("\r", "<br/>"));
                         }
                         fields.Append("\"");
                         if (f != docfields.Count - 1)
@@ -872,7 +874,7 @@ namespace NCIndex
                 }
             }
             dbg += "state abb resolved to: " + stateabb + "(stateid:" + stateid + ")<br/>";
-            Searcher searcher = null;
+            IndexSearcher searcher = null;
             string active = "1";
             if (Filters.ContainsKey("active") && Filters["active"] == "0")
                 active = "0";
@@ -923,7 +925,7 @@ namespace NCIndex
                 }
                 else
                 {
-                    indexreader = IndexReader.Open(Lucene.Net.Store.FSDirectory.Open(new FileInfo(indexpath)), true);
+                    indexreader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(new DirectoryInfo(indexpath)));
                     if (!Readers.ContainsKey(indexpath))
                         Readers.Add(indexpath, indexreader);
                     dbg += "index opened: " + indexpath + " (active:" + active + ", stateid:" + stateid + ")<br/>";
@@ -938,13 +940,13 @@ namespace NCIndex
                 searcher = new IndexSearcher(indexreader);
             dbg += "<br/>==>dbug time[searcher]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             started = DateTime.Now;
-            searcher.SetSimilarity(new Similarity());
+            searcher.Similarity = new Similarity();
             dbg += "<br/>==>dbug time[similarity]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             started = DateTime.Now;
-            Analyzer analyzer = new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_CURRENT);
+            Analyzer analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
             dbg += "<br/>==>dbug time[analyzer]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             started = DateTime.Now;
-            QueryParser parser = new QueryParser("content", analyzer);
+            QueryParser parser = new QueryParser(LuceneVersion.LUCENE_48, "content", analyzer);
             dbg += "<br/>==>dbug time[parser]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             started = DateTime.Now;
 
@@ -974,24 +976,24 @@ namespace NCIndex
                     if (value.StartsWith("zip_"))
                     {
                         dbg += "<br/>regionid zip:" + value + " (must)";
-                        query.Add(new TermQuery(new Term("regionids", value.Replace("zip_", ""))), BooleanClause.Occur.MUST);
-                        query.Add(new TermQuery(new Term("region_zip_id", value.Replace("zip_", ""))), BooleanClause.Occur.MUST);
+                        query.Add(new TermQuery(new Term("regionids", value.Replace("zip_", ""))), Occur.MUST);
+                        query.Add(new TermQuery(new Term("region_zip_id", value.Replace("zip_", ""))), Occur.MUST);
                     }
                     else if (int.TryParse(value, out regionnumber) && regionnumber > 53)
                     {
                         dbg += "<br/>regionid city:" + value + " (must)";
-                        query.Add(new TermQuery(new Term("regionids", value)), BooleanClause.Occur.MUST);
+                        query.Add(new TermQuery(new Term("regionids", value)), Occur.MUST);
                         BooleanQuery cityorneighborhood = new BooleanQuery();
-                        cityorneighborhood.Add(new TermQuery(new Term("region_city_id", value)), BooleanClause.Occur.SHOULD);
-                        cityorneighborhood.Add(new TermQuery(new Term("region_neighborhood_id", value)), BooleanClause.Occur.SHOULD);
-                        cityorneighborhood.SetMinimumNumberShouldMatch(1);
-                        query.Add(cityorneighborhood, BooleanClause.Occur.MUST);
+                        cityorneighborhood.Add(new TermQuery(new Term("region_city_id", value)), Occur.SHOULD);
+                        cityorneighborhood.Add(new TermQuery(new Term("region_neighborhood_id", value)), Occur.SHOULD);
+                        cityorneighborhood.MinimumNumberShouldMatch = 1;
+                        query.Add(cityorneighborhood, Occur.MUST);
                     }
                 }
                 else if (lkey == "regiontext")
                 {
                     value = "\"" + value.Replace(",", "") + "\"~999";
-                    query.Add(new TermQuery(new Term("regiontext", value)), BooleanClause.Occur.MUST);
+                    query.Add(new QueryParser(LuceneVersion.LUCENE_48, "regiontext", analyzer).Parse(value), Occur.MUST);
                     dbg += "<br/>regiontext:" + value + " (must)";
                 }
                 else if (lkey == "listing_type")
@@ -1005,25 +1007,25 @@ namespace NCIndex
                         if (value.Contains(" or "))
                         {
                             BooleanQuery types = new BooleanQuery();
-                            types.SetMinimumNumberShouldMatch(1);
+                            types.MinimumNumberShouldMatch = 1;
                             foreach (string part in value.Split(new string[] { " or " }, StringSplitOptions.RemoveEmptyEntries))
                             {
                                 string typeid = part;
                                 if (PropertyTypes.ContainsKey(typeid))
                                     typeid = PropertyTypes[typeid];
-                                types.Add(new TermQuery(new Term("listing_type_id", typeid)), BooleanClause.Occur.SHOULD);
+                                types.Add(new TermQuery(new Term("listing_type_id", typeid)), Occur.SHOULD);
                                 dbg += "<br/>listing_type_id:" + typeid + " (or - must converted)";
                             }
-                            query.Add(types, BooleanClause.Occur.MUST);
+                            query.Add(types, Occur.MUST);
                         }
                         else if (PropertyTypes.ContainsKey(requestedtype.ToLower()))
                         {
-                            query.Add(new TermQuery(new Term("listing_type_id", value)), BooleanClause.Occur.MUST);
+                            query.Add(new TermQuery(new Term("listing_type_id", value)), Occur.MUST);
                             dbg += "<br/>listing_type_id:" + value + " (must converted)";
                         }
                         else
                         {
-                            query.Add(new TermQuery(new Term("listing_type", value)), BooleanClause.Occur.MUST);
+                            query.Add(new TermQuery(new Term("listing_type", value)), Occur.MUST);
                             dbg += "<br/>listing_type:" + value + " (must)";
                         }
                     }
@@ -1031,7 +1033,7 @@ namespace NCIndex
                 else if (lkey == "id")
                 {
                     dbg += "<br/>id:" + value + " (must dedicated)";
-                    query.Add(new TermQuery(new Term("id", value)), BooleanClause.Occur.MUST);
+                    query.Add(new TermQuery(new Term("id", value)), Occur.MUST);
                 }
                 else if (lkey.StartsWith("from_") || lkey.StartsWith("to_"))
                 {
@@ -1054,7 +1056,7 @@ namespace NCIndex
                             if (!float.TryParse(to, out tovalue))
                                 tovalue = 1e+13f;
                             dbg += "<br/>" + field + ":{" + from + " TO " + to + "} (must range)";
-                            query.Add(NumericRangeQuery.NewFloatRange(field, fromvalue, tovalue, true, true), BooleanClause.Occur.MUST);
+                            query.Add(NumericRangeQuery.NewSingleRange(field, fromvalue, tovalue, true, true), Occur.MUST);
                         }
                     }
                 }
@@ -1066,7 +1068,7 @@ namespace NCIndex
             if (plainquery.Trim() != "")
             {
                 Query textquery = parser.Parse(plainquery);
-                query.Add(textquery, BooleanClause.Occur.MUST);
+                query.Add(textquery, Occur.MUST);
                 dbg += "<br/>text search:\"" + plainquery + "\" (shoud 1)";
             }
             dbg += "<br/>==>dbug time[got query]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
@@ -1076,22 +1078,22 @@ namespace NCIndex
             if (collectorsize > 10000 || collectorsize < 0)
                 collectorsize = 10000;
             dbg += "<br/>==>sort is:" + sortby;
-            TopDocsCollector collector;
+            ITopDocsCollector collector;
             if (string.IsNullOrEmpty(sortby) || sortby == "relevancy")
             {
-                collector = TopScoreDocCollector.create(collectorsize, true);
+                collector = TopScoreDocCollector.Create(collectorsize, true);
             }
             else
             {
-                Sort sort = new Sort(new SortField(sortby.ToLower(), sortby == "updated" ? SortField.STRING : SortField.FLOAT, sortorder.ToLower().Trim().EndsWith("desc")));
-                collector = TopFieldCollector.create(sort, 1000, false, false, false, false);
+                Sort sort = new Sort(new SortField(sortby.ToLower(), sortby == "updated" ? SortFieldType.STRING : SortFieldType.SINGLE, sortorder.ToLower().Trim().EndsWith("desc")));
+                collector = TopFieldCollector.Create(sort, 1000, false, false, false, false);
             }
             dbg += "<br/>==>dbug time[sorted sort]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             started = DateTime.Now;
             searcher.Search(query, collector);
             dbg += "<br/>==>dbug time[done search]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             started = DateTime.Now;
-            int totalhits = collector.GetTotalHits();
+            int totalhits = collector.TotalHits;
             dbg += "<br/>==>dbug time[got total]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             started = DateTime.Now;
 
@@ -1099,7 +1101,7 @@ namespace NCIndex
             if (!(fromhit < totalhits))
                 fromhit = Math.Max(totalhits - perpage, 0);
             int tohit = fromhit + perpage;
-            TopDocs topdocs = collector.TopDocs(fromhit, tohit);
+            TopDocs topdocs = collector.GetTopDocs(fromhit, tohit);
             dbg += "<br/>==>dbug time[got top docs]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             started = DateTime.Now;
 
@@ -1109,30 +1111,30 @@ namespace NCIndex
             {
                 DataRow row = results.NewRow();
                 results.Rows.Add(row);
-                int docid = topdocs.ScoreDocs[i - fromhit].doc;
+                int docid = topdocs.ScoreDocs[i - fromhit].Doc;
                 Document doc = searcher.Doc(docid);
-                System.Collections.IList docfields = doc.GetFields();
+                IList<IIndexableField> docfields = doc.Fields;
                 row["index"] = i;
                 row["relevancy"] = 1;
                 fields.Clear();
-                for (int f = 0; f < doc.GetFields().Count; f++)
+                for (int f = 0; f < doc.Fields.Count; f++)
                 {
                     Field field = (Field)docfields[f];
                     if (i < tohit)
                     {
                         fields.Append("\"");
-                        fields.Append(field.Name());
+                        fields.Append(field.Name);
                         fields.Append("\":\"");
-                        if (field.Name() == "price")
+                        if (field.Name == "price")
                         {
-                            if (double.TryParse(field.StringValue(), out price))
+                            if (double.TryParse(field.GetStringValue(), out price))
                                 fields.Append(price);
                             else
                                 fields.Append(0);
                         }
                         else
                         {
-                            fields.Append(field.StringValue().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "&lsquo;").Replace("\r\n", "<br/>").Replace("\\r\\n", "<br/>").Replace("\n", "<br/>").Replace("\r", "<br/>"));
+                            fields.Append(field.GetStringValue().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "&lsquo;").Replace("\r\n", "<br/>").Replace("\\r\\n", "<br/>").Replace("\n", "<br/>").Replace("\r", "<br/>"));
                         }
                         fields.Append("\"");
                         if (f != docfields.Count - 1)
@@ -1144,7 +1146,7 @@ namespace NCIndex
             dbg += "<br/>==>dbug time[done]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             meta.Rows.Add(new object[] { totalhits.ToString(), dbg, fromhit.ToString(), tohit.ToString() });
             if (!SearchersQueus.ContainsKey(indexpath))
-                SearchersQueus.Add(indexpath, new Queue<Searcher>());
+                SearchersQueus.Add(indexpath, new Queue<IndexSearcher>());
             SearchersQueus[indexpath].Enqueue(searcher);
             return result;
         }

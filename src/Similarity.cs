@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Lucene.Net.Search;
+using Lucene.Net.Search.Similarities;
 
 namespace NCIndex
 {
