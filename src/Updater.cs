@@ -25,55 +25,57 @@ namespace NCIndex
 
         public static void Update()
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            string package = folder + "\\package.zip";
-            while (!stop)
+            Rounds(folder =>
             {
-                Thread.Sleep(5000);
-                try
+                if (!Rebuild(folder))
+                    return;
+                string package = folder + "\\package.zip";
+                File.Delete(package);
+                using (ZipArchive zip = ZipFile.Open(package, ZipArchiveMode.Create))
                 {
-                    if (!Rebuild(folder))
-                        continue;
-                    File.Delete(package);
-                    using (ZipArchive zip = ZipFile.Open(package, ZipArchiveMode.Create))
-                    {
-                        foreach (string export in exports)
-                            if (File.Exists(folder + "\\" + export))
-                                zip.CreateEntryFromFile(folder + "\\" + export, export);
-                    }
-                    foreach (string target in File.ReadAllLines(folder + "\\SyncModeTargets.txt"))
-                        if (target.Trim() != "")
-                            File.Copy(package, Path.Combine(target.Trim(), "package.zip"), true);
                     foreach (string export in exports)
-                        File.Delete(folder + "\\" + export);
+                        if (File.Exists(folder + "\\" + export))
+                            zip.CreateEntryFromFile(folder + "\\" + export, export);
                 }
-                catch (Exception ex)
-                {
-                    IndexManager.LogToEventLog(ex, EventLogEntryType.Error);
-                }
-            }
+                foreach (string target in File.ReadAllLines(folder + "\\SyncModeTargets.txt"))
+                    if (target.Trim() != "")
+                        File.Copy(package, Path.Combine(target.Trim(), "package.zip"), true);
+                foreach (string export in exports)
+                    File.Delete(folder + "\\" + export);
+            });
         }
 
         public static void UpdateFromaPackage()
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            string package = folder + "\\package.zip";
+            Rounds(folder =>
+            {
+                string package = folder + "\\package.zip";
+                if (!File.Exists(package))
+                    return;
+                using (ZipArchive zip = ZipFile.OpenRead(package))
+                {
+                    foreach (ZipArchiveEntry entry in zip.Entries)
+                        entry.ExtractToFile(folder + "\\" + entry.Name, true);
+                }
+                Rebuild(folder);
+                File.Delete(package);
+                foreach (string export in exports)
+                    File.Delete(folder + "\\" + export);
+            });
+        }
+
+        /// <summary>
+        /// Runs a role's round on the service folder every few seconds until stop is set; a failed round
+        /// goes to the event log and is tried again next round.
+        /// </summary>
+        private static void Rounds(Action<string> round)
+        {
             while (!stop)
             {
                 Thread.Sleep(5000);
                 try
                 {
-                    if (!File.Exists(package))
-                        continue;
-                    using (ZipArchive zip = ZipFile.OpenRead(package))
-                    {
-                        foreach (ZipArchiveEntry entry in zip.Entries)
-                            entry.ExtractToFile(folder + "\\" + entry.Name, true);
-                    }
-                    Rebuild(folder);
-                    File.Delete(package);
-                    foreach (string export in exports)
-                        File.Delete(folder + "\\" + export);
+                    round(AppDomain.CurrentDomain.BaseDirectory);
                 }
                 catch (Exception ex)
                 {

@@ -84,11 +84,15 @@ namespace NCIndex
         }
 
         [Fact]
-        public void TheNextSearchAfterARebuildSeesTheNewRows()
+        public void AFailedRoundIsLoggedAndTriedAgainAndTheNextSearchSeesTheRebuild()
         {
             Assert.Equal("", Ids(Search("agent", "jones")));
-            File.WriteAllText(Path.Combine(service.Folder, "agent.xml"), "<rows><row><id>7</id><name>Jane Smith</name></row><row><id>8</id><name>Bob Jones</name></row></rows>");
-            service.WaitFor(() => !File.Exists(Path.Combine(service.Folder, "agent.xml")));
+            string agents = Path.Combine(service.Folder, "agent.xml");
+            File.WriteAllText(agents, "<rows><row><id>8</id>");
+            service.WaitFor(() => Directory.GetFiles(Path.Combine(service.Folder, "eventlog"), "*.log", SearchOption.AllDirectories).Any(log => File.ReadAllText(log).Contains("Updater.ReadRows")));
+            Assert.True(File.Exists(agents));
+            File.WriteAllText(agents, "<rows><row><id>7</id><name>Jane Smith</name></row><row><id>8</id><name>Bob Jones</name></row></rows>");
+            service.WaitFor(() => !File.Exists(agents));
             Assert.Equal("8", Ids(Search("agent", "jones")));
         }
 
