@@ -1267,7 +1267,7 @@ namespace NCIndex
                         haveuttered += currwordall + " ";
                     }
 
-                    if (wi == words.Length-1 || !currNode.ContainsKey(words[wi + 1]))
+                    if (wi == words.Length-1 || !currNode.ContainsKey(words[wi + 1].ToLower()))
                     {
                         if (wordsfound > 0)
                         {

@@ -129,6 +129,9 @@ namespace NCIndex
             Assert.Equal("1000", bestid);
             Assert.Contains("Venice, Los Angeles, California", besttext);
             Assert.DoesNotContain("Venice", text);
+            text = "home in Los Angeles";
+            service.Client.GetRegion(ref text, ref dbg, out bestid, out besttext, 0);
+            Assert.Equal("100", bestid);
         }
 
         [Fact]
