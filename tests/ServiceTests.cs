@@ -14,18 +14,17 @@ namespace NCIndex
     /// </summary>
     public class MasterService : Service
     {
-        public static string Target = Path.Combine(Path.GetTempPath(), "ncindex-target-" + Guid.NewGuid().ToString("N"));
-
         public MasterService() : base(folder =>
         {
-            Directory.CreateDirectory(Target);
-            File.WriteAllText(Path.Combine(folder, "SyncModeTargets.txt"), Target + "\n");
+            Directory.CreateDirectory(Path.Combine(folder, "target"));
+            File.WriteAllText(Path.Combine(folder, "SyncModeTargets.txt"), Path.Combine(folder, "target") + "\n");
             ServiceTests.WriteExports(folder);
         })
         {
-            WaitFor(() => File.Exists(Path.Combine(Target, "package.zip")) && !File.Exists(Path.Combine(Folder, "listing.xml")));
-            using (ZipArchive package = ZipFile.OpenRead(Path.Combine(Target, "package.zip")))
-                Package = package.Entries.Select(entry => entry.Name).OrderBy(name => name).ToArray();
+            string package = Path.Combine(Folder, "target", "package.zip");
+            WaitFor(() => File.Exists(package) && !File.Exists(Path.Combine(Folder, "listing.xml")));
+            using (ZipArchive zip = ZipFile.OpenRead(package))
+                Package = zip.Entries.Select(entry => entry.Name).OrderBy(name => name).ToArray();
         }
 
         public string[] Package;
