@@ -121,7 +121,7 @@ namespace NCIndex
         }
 
         [Fact]
-        public void GetRegionFindsTheNeighborhoodCityAndState()
+        public void GetRegionFindsTheNeighborhoodCityStateAndZip()
         {
             string text = "3 bedroom home in Venice, Los Angeles CA", dbg = "", bestid, besttext;
             service.Client.GetRegion(ref text, ref dbg, out bestid, out besttext, 0);
@@ -131,12 +131,7 @@ namespace NCIndex
             text = "home in Los Angeles";
             service.Client.GetRegion(ref text, ref dbg, out bestid, out besttext, 0);
             Assert.Equal("100", bestid);
-        }
-
-        [Fact]
-        public void GetRegionAnswersAZipCodeWithItsState()
-        {
-            string text = "condo in 90291", dbg = "", bestid, besttext;
+            text = "condo in 90291";
             service.Client.GetRegion(ref text, ref dbg, out bestid, out besttext, 0);
             Assert.Equal("1000", bestid);
             Assert.Contains("California, 90291", besttext);
@@ -209,14 +204,9 @@ namespace NCIndex
             }))
             {
                 child.WaitFor(() => !File.Exists(Path.Combine(child.Folder, "package.zip")));
-                Assert.Equal("12", ChildIds(child.Client.Search("property", "granite", new Dictionary<string, string>(), "", "", 1, 10)));
-                Assert.Equal("7", ChildIds(child.Client.Search("agent", "smith", new Dictionary<string, string>(), "", "", 1, 10)));
+                Assert.Equal("12", ServiceTests.Ids(child.Client.Search("property", "granite", new Dictionary<string, string>(), "", "", 1, 10)));
+                Assert.Equal("7", ServiceTests.Ids(child.Client.Search("agent", "smith", new Dictionary<string, string>(), "", "", 1, 10)));
             }
-        }
-
-        private static string ChildIds(DataSet result)
-        {
-            return ServiceTests.Ids(result);
         }
     }
 }
