@@ -369,7 +369,7 @@ namespace NCIndex
                         }
                         aaaa = System.IO.File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\retermsdescs.txt");
                         string prevline = "";
-                        foreach (string i in aaaa)
+                        foreach (string i in aaaa.Concat(new string[] { ":\t" }))
                         {
                             String ii = i;
 
@@ -753,7 +753,7 @@ namespace NCIndex
             else
             {
                 Sort sort = new Sort(new SortField(sortby.ToLower(), SortFieldType.SINGLE, sortorder.ToLower().Trim().EndsWith("desc")));
-                collector = TopFieldCollector.Create(sort, 1000, false, false, false, false);
+                collector = TopFieldCollector.Create(sort, collectorsize, false, false, false, false);
             }
             if (filtered != null)
                 searcher.Search(filtered, collector);
@@ -769,12 +769,12 @@ namespace NCIndex
             meta.Columns.Add("dbg");
             meta.Columns.Add("fromhits");
             meta.Columns.Add("tohits");
-            meta.Rows.Add(new object[] { totalhits.ToString(), dbg, fromhit.ToString(), tohit.ToString() });
 
             fromhit = (page - 1) * perpage;
             if (!(fromhit < hits.Length))
                 fromhit = Math.Max(hits.Length - perpage, 0);
             tohit = fromhit + perpage;
+            meta.Rows.Add(new object[] { totalhits.ToString(), dbg, fromhit.ToString(), tohit.ToString() });
 
             DataTable results = new DataTable();
             results.TableName = "results";
@@ -819,6 +819,7 @@ namespace NCIndex
                 }
                 row["fields"] = fields.ToString();
             }
+            indexreader.Dispose();
             return result;
         }
 
@@ -905,30 +906,30 @@ namespace NCIndex
                     indexpath = INDEX_DIRlistings + "all_active";
             }
 
-            if (SearchersQueus.ContainsKey(indexpath) && SearchersQueus[indexpath].Count > 0)
+            lock (SearchersQueus)
             {
-                lock (indexpath)
+                if (SearchersQueus.ContainsKey(indexpath) && SearchersQueus[indexpath].Count > 0)
                 {
-                    if (SearchersQueus[indexpath].Count > 0)
-                    {
-                        searcher = SearchersQueus[indexpath].Dequeue();
-                        dbg += "searcher from pool: " + indexpath + " (active:" + active + ", stateid:" + stateid + ", pool: " + SearchersQueus[indexpath].Count + ")<br/>";
-                    }
+                    searcher = SearchersQueus[indexpath].Dequeue();
+                    dbg += "searcher from pool: " + indexpath + " (active:" + active + ", stateid:" + stateid + ", pool: " + SearchersQueus[indexpath].Count + ")<br/>";
                 }
             }
-            else
+            if (searcher == null)
             {
-                if (Readers.ContainsKey(indexpath))
+                lock (Readers)
                 {
-                    indexreader = Readers[indexpath];
-                    dbg += "index from cache: " + indexpath + " (active:" + active + ", stateid:" + stateid + ")<br/>";
-                }
-                else
-                {
-                    indexreader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(new DirectoryInfo(indexpath)));
-                    if (!Readers.ContainsKey(indexpath))
-                        Readers.Add(indexpath, indexreader);
-                    dbg += "index opened: " + indexpath + " (active:" + active + ", stateid:" + stateid + ")<br/>";
+                    if (Readers.ContainsKey(indexpath))
+                    {
+                        indexreader = Readers[indexpath];
+                        dbg += "index from cache: " + indexpath + " (active:" + active + ", stateid:" + stateid + ")<br/>";
+                    }
+                    else
+                    {
+                        indexreader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(new DirectoryInfo(indexpath)));
+                        if (!Readers.ContainsKey(indexpath))
+                            Readers.Add(indexpath, indexreader);
+                        dbg += "index opened: " + indexpath + " (active:" + active + ", stateid:" + stateid + ")<br/>";
+                    }
                 }
             }
             dbg += "<br/>==>dbug time[reader]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
@@ -1086,7 +1087,7 @@ namespace NCIndex
             else
             {
                 Sort sort = new Sort(new SortField(sortby.ToLower(), sortby == "updated" ? SortFieldType.STRING : SortFieldType.SINGLE, sortorder.ToLower().Trim().EndsWith("desc")));
-                collector = TopFieldCollector.Create(sort, 1000, false, false, false, false);
+                collector = TopFieldCollector.Create(sort, collectorsize, false, false, false, false);
             }
             dbg += "<br/>==>dbug time[sorted sort]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             started = DateTime.Now;
@@ -1145,9 +1146,12 @@ namespace NCIndex
             }
             dbg += "<br/>==>dbug time[done]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             meta.Rows.Add(new object[] { totalhits.ToString(), dbg, fromhit.ToString(), tohit.ToString() });
-            if (!SearchersQueus.ContainsKey(indexpath))
-                SearchersQueus.Add(indexpath, new Queue<IndexSearcher>());
-            SearchersQueus[indexpath].Enqueue(searcher);
+            lock (SearchersQueus)
+            {
+                if (!SearchersQueus.ContainsKey(indexpath))
+                    SearchersQueus.Add(indexpath, new Queue<IndexSearcher>());
+                SearchersQueus[indexpath].Enqueue(searcher);
+            }
             return result;
         }
 
@@ -1282,17 +1286,17 @@ namespace NCIndex
                                 {
                                     case "3":
                                         {
-                                            cities.Add(regionsize + "\t" + regionid + "\t" + haveuttered + "\t" + currwordall + "\t" + regionparent, region);
+                                            cities[regionsize + "\t" + regionid + "\t" + haveuttered + "\t" + currwordall + "\t" + regionparent] = region;
                                             break;
                                         }
                                     case "4":
                                         {
-                                            neighborhoods.Add(regionsize + "\t" + regionid + "\t" + haveuttered + "\t" + currwordall + "\t" + regionparent, region);
+                                            neighborhoods[regionsize + "\t" + regionid + "\t" + haveuttered + "\t" + currwordall + "\t" + regionparent] = region;
                                             break;
                                         }
                                     case "5":
                                         {
-                                            zips.Add(regionsize+"\t" + regionid + "\t" + haveuttered + "\t" + currwordall + "\t"+regionparent, region); 
+                                            zips[regionsize+"\t" + regionid + "\t" + haveuttered + "\t" + currwordall + "\t"+regionparent] = region; 
                                             break;
                                         }
                                 }

@@ -119,8 +119,10 @@ namespace NCIndex
             }
             if (rebuilt)
             {
-                IndexManager.Readers.Clear();
-                IndexManager.SearchersQueus.Clear();
+                lock (IndexManager.Readers)
+                    IndexManager.Readers.Clear();
+                lock (IndexManager.SearchersQueus)
+                    IndexManager.SearchersQueus.Clear();
             }
             return rebuilt;
         }

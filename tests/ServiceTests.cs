@@ -135,6 +135,9 @@ namespace NCIndex
             service.Client.GetRegion(ref text, ref dbg, out bestid, out besttext, 0);
             Assert.Equal("1000", bestid);
             Assert.Contains("California, 90291", besttext);
+            text = "Home in Venice. Walk to Venice beach";
+            service.Client.GetRegion(ref text, ref dbg, out bestid, out besttext, 0);
+            Assert.Equal("1000", bestid);
         }
 
         [Fact]
