@@ -926,8 +926,7 @@ namespace NCIndex
                     else
                     {
                         indexreader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(new DirectoryInfo(indexpath)));
-                        if (!Readers.ContainsKey(indexpath))
-                            Readers.Add(indexpath, indexreader);
+                        Readers.Add(indexpath, indexreader);
                         dbg += "index opened: " + indexpath + " (active:" + active + ", stateid:" + stateid + ")<br/>";
                     }
                 }
