@@ -1558,7 +1558,6 @@ namespace NCIndex
         public static Dictionary<string, int> GetEnts(string text,int len)
         {
             string dbg = "";
-            Dictionary<string, DataRow> bununsed = new Dictionary<string, DataRow>();
             Dictionary<string, int> retarr = new Dictionary<string, int>();
             try
             {
@@ -1626,10 +1625,10 @@ namespace NCIndex
                 int currlen = 0;
                 int dothen = 0;
                 Dictionary<string, long> quotefrequencies = new Dictionary<string, long>();
-                string[] lll = System.Text.RegularExpressions.Regex.Split(tmp.Trim().Trim('.').Trim(',').Trim(), ",");
+                string[] rawwords = System.Text.RegularExpressions.Regex.Split(tmp.Trim().Trim('.').Trim(',').Trim(), ",");
                 string prev = "";
                 string prevunused = "";
-                foreach (string rawword in lll)
+                foreach (string rawword in rawwords)
                 {
                     if (prev == "[\"]")
                         prev = "\"";
@@ -1642,9 +1641,8 @@ namespace NCIndex
                     
                     bool forcewriting = lineenders.Contains(rawword);
                     bool beingnum = stringnums.Contains(rawword.ToLower().Replace("$", "").Replace(",", "").Replace(".", "").Replace(" ", "")) || Regex.IsMatch(rawword, @"\d");
-                    bool iseindingonG = rawword.ToLower().EndsWith("ing") || wordlinks.Contains(rawword.ToLower());
+                    bool isendingoning = rawword.ToLower().EndsWith("ing") || wordlinks.Contains(rawword.ToLower());
                     bool isforcedinclude = forcedincludes.Keys.Contains(rawword.ToLower().Split("/\\+-.1234567890,.?><=_!@#$%^&*()`~".ToCharArray())[0]);
-                    string nondigitformedrawword = rawword;
 
                     if (rawword.Contains("[comma]") && !beingnum && currlen <= len)
                     {
@@ -1669,27 +1667,27 @@ namespace NCIndex
                             long quotefrequency = 0;
                             if (!quotefrequencies.ContainsKey(rawword))
                                 quotefrequencies.Add(rawword, quotefrequency);
-                            if ((prev != "" || (iseindingonG && currlen > 0) || isforcedinclude || beingnum || quotefrequency < 20000) && !forcewriting && currlen<=len)
+                            if ((prev != "" || (isendingoning && currlen > 0) || isforcedinclude || beingnum || quotefrequency < 20000) && !forcewriting && currlen<=len)
                             {
                                 if (currsum == "" && negatives.Contains(prevunused))
                                     currsum = prevunused;
                                 if(prev != "" && rawword.Contains(prev))
                                     prev = "";
 
-                                currsum = currsum + " " + nondigitformedrawword;
+                                currsum = currsum + " " + rawword;
                                 currsum = currsum.Trim();
                                 currlen++;
                                 dothen++;
                                 dbg += "\tso far { " + currsum + "]}" + "\r\n";
                             }
                             else
-                                if ((iseindingonG || nondigitformedrawword.Trim() == "." ||
+                                if ((isendingoning || rawword.Trim() == "." ||
                                     quotefrequency > 250000-(dothen*30000) && currsum.Trim()!="")
                                     && currlen <= len)
                             {
                                 if (quotefrequency < 20000)
                                 {
-                                    currsum = currsum + " " + nondigitformedrawword;
+                                    currsum = currsum + " " + rawword;
                                     currsum = currsum.Trim();
                                     currlen++;
                                     dothen++;
@@ -1711,13 +1709,13 @@ namespace NCIndex
                             else
                                 if (currlen>0)
                                 {
-                                    if (nondigitformedrawword == "close" || nondigitformedrawword == "each")
+                                    if (rawword == "close" || rawword == "each")
                                     {
-                                        currsum = currsum + " " + nondigitformedrawword;
+                                        currsum = currsum + " " + rawword;
                                         currsum = currsum.Trim();
                                         currlen++;
                                         dothen++;
-                                        dbg += "\t{" + currsum + "\t[" + nondigitformedrawword + " " + quotefrequencies[rawword] + "]}" + "\r\n";
+                                        dbg += "\t{" + currsum + "\t[" + rawword + " " + quotefrequencies[rawword] + "]}" + "\r\n";
                                     }
                                     else
                                     {
@@ -1759,7 +1757,7 @@ namespace NCIndex
                                     else
                                     {
 
-                                        dbg += "\t{" + currsum + "\t[" + nondigitformedrawword + " " + quotefrequency + "]}" + "\r\n";
+                                        dbg += "\t{" + currsum + "\t[" + rawword + " " + quotefrequency + "]}" + "\r\n";
                                     }
                                     currsum = "";
                                     currlen = 0;
@@ -1768,9 +1766,9 @@ namespace NCIndex
                             }
                             else
                             {
-                                if ((currlen > 0 || nondigitformedrawword.Contains("[space]") || nondigitformedrawword.Contains("[min]")) && currlen <= len)
+                                if ((currlen > 0 || rawword.Contains("[space]") || rawword.Contains("[min]")) && currlen <= len)
                                 {
-                                    currsum = currsum + " " + nondigitformedrawword;
+                                    currsum = currsum + " " + rawword;
                                     currlen++;
                                     dothen ++;
                                 }
@@ -1795,17 +1793,16 @@ namespace NCIndex
             {
                 LogToEventLog(ex,EventLogEntryType.Error);
             }
-            Dictionary<string, int> q = new Dictionary<string, int>();
-            foreach (KeyValuePair<string, int> kkvp in retarr)
+            Dictionary<string, int> phrases = new Dictionary<string, int>();
+            foreach (KeyValuePair<string, int> phrase in retarr)
             {
-                KeyValuePair<string, int> rettt = kkvp;
-                string fff = rettt.Key;
+                string fff = phrase.Key;
                 bool negative = false;
-                string[] aaaa = rettt.Key.Split(' ');
+                string[] words = phrase.Key.Split(' ');
                 bool trailing = true;
-                for (int iii = aaaa.Length-1; iii >=0; iii--)
+                for (int iii = words.Length-1; iii >=0; iii--)
                 {
-                    string aa = aaaa[iii];
+                    string aa = words[iii];
                     if (negatives.Contains(aa.ToLower()))
                         negative = true;
                     if (trailing && (aa == "[dot]" || aa == "[and]" || aa == "[comma]" || aa == "&" || wordlinks.Contains(aa.ToLower()) ))
@@ -1815,11 +1812,11 @@ namespace NCIndex
                     else
                         trailing = false;
                 }
-                string[] aaaa2 = fff.Split(' ');
+                string[] trimmedwords = fff.Split(' ');
                 trailing = true;
-                for (int iii = 0; iii < aaaa2.Length; iii++ )
+                for (int iii = 0; iii < trimmedwords.Length; iii++ )
                 {
-                    string aa = aaaa2[iii];
+                    string aa = trimmedwords[iii];
                     if (trailing && ( aa == "[dot]" || aa == "[and]" || aa == "[comma]" || aa == "&" || wordlinks.Contains(aa.ToLower())))
                     {
                         fff = fff.Substring(aa.Length).Trim();
@@ -1922,22 +1919,21 @@ namespace NCIndex
                 if (fff != "")
                 {
                     fff = fff[0].ToString().ToUpper() + fff.Substring(1);
-                    if (!q.ContainsKey(fff) && !removeiffirst.Contains(fff.Split(' ')[0].ToLower()))
+                    if (!phrases.ContainsKey(fff) && !removeiffirst.Contains(fff.Split(' ')[0].ToLower()))
                     {
-                        q.Add(fff, rettt.Value);
+                        phrases.Add(fff, phrase.Value);
                     }
                 }
             }
-            Dictionary<string, int> kkkkk = new Dictionary<string, int>();
-            foreach (KeyValuePair<string, int> kvp in q)
+            Dictionary<string, int> result = new Dictionary<string, int>();
+            foreach (KeyValuePair<string, int> kvp in phrases)
             {
-                KeyValuePair<string, int> min = kvp;
-                if (min.Key.Replace(" ", "").Replace("[","").Replace("]","").Replace(".","").Trim().Length > 2 && !kkkkk.ContainsKey(min.Key))
+                if (kvp.Key.Replace(" ", "").Replace("[","").Replace("]","").Replace(".","").Trim().Length > 2 && !result.ContainsKey(kvp.Key))
                 {
-                    kkkkk.Add(min.Key, min.Value);
+                    result.Add(kvp.Key, kvp.Value);
                 }
             }
-            return kkkkk;
+            return result;
         }
 
 
