@@ -346,54 +346,50 @@ namespace NCIndex
 ,"level"};                    
                         forcedincludesNoDesc.AddRange(noDescWords);
 
-                        foreach (string i in saf)
+                        foreach (string term in forcedincludeterms)
                         {
-                            string kkk = i;
-                            lforcedincludes.Add(kkk, "");
-                            lforcedincludes.Add(kkk + "s", "");
+                            lforcedincludes.Add(term, "");
+                            lforcedincludes.Add(term + "s", "");
                                 
                         }
-                        string[] aaaa = System.IO.File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\reterms.txt");
-                        foreach (string i in aaaa)
+                        string[] lines = System.IO.File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\reterms.txt");
+                        foreach (string line in lines)
                         {
-                            String ii = i;
-                            if (!string.IsNullOrEmpty(ii))
+                            if (!string.IsNullOrEmpty(line))
                             {
-                                string kkk = ii;
-                                if (!lforcedincludes.ContainsKey(kkk.ToLower()))
-                                    lforcedincludes.Add(kkk.ToLower(), "");
-                                if (!lforcedincludes.ContainsKey(kkk.ToLower() + "s"))
-                                    lforcedincludes.Add(kkk.ToLower() + "s", "");
+                                if (!lforcedincludes.ContainsKey(line.ToLower()))
+                                    lforcedincludes.Add(line.ToLower(), "");
+                                if (!lforcedincludes.ContainsKey(line.ToLower() + "s"))
+                                    lforcedincludes.Add(line.ToLower() + "s", "");
 
                             }
                         }
-                        aaaa = System.IO.File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\retermsdescs.txt");
+                        lines = System.IO.File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\retermsdescs.txt");
                         string prevline = "";
-                        foreach (string i in aaaa.Concat(new string[] { ":\t" }))
+                        foreach (string line in lines.Concat(new string[] { ":\t" }))
                         {
-                            String ii = i;
 
-                            if (prevline.Contains(":\t") && ii.Contains(":\t"))
+                            if (prevline.Contains(":\t") && line.Contains(":\t"))
                             {
                                 string[] parts = prevline.Split(new string[] { ":\t" }, StringSplitOptions.None);
-                                prevline = ii;
-                                string kkk = parts[0];
+                                prevline = line;
+                                string term = parts[0];
                                 if (parts.Length > 1)
                                 {
-                                    if (!lforcedincludes.ContainsKey(kkk.ToLower().Replace("-", " ")))
-                                        lforcedincludes.Add(kkk.ToLower().Replace("-", " "), parts[1]);
+                                    if (!lforcedincludes.ContainsKey(term.ToLower().Replace("-", " ")))
+                                        lforcedincludes.Add(term.ToLower().Replace("-", " "), parts[1]);
                                     else
-                                        lforcedincludes[kkk.ToLower().Replace("-", " ")] = parts[1];
+                                        lforcedincludes[term.ToLower().Replace("-", " ")] = parts[1];
 
-                                    if (!lforcedincludes.ContainsKey(kkk.ToLower().Replace("-", " ") + "s"))
-                                        lforcedincludes.Add(kkk.ToLower().Replace("-", " ") + "s", parts[1]);
+                                    if (!lforcedincludes.ContainsKey(term.ToLower().Replace("-", " ") + "s"))
+                                        lforcedincludes.Add(term.ToLower().Replace("-", " ") + "s", parts[1]);
                                     else
-                                        lforcedincludes[kkk.ToLower().Replace("-", " ") + "s"] = parts[1];
+                                        lforcedincludes[term.ToLower().Replace("-", " ") + "s"] = parts[1];
                                 }
                             }
                             else
                             {
-                                prevline += ii;
+                                prevline += line;
                             }
                                 
                         }
@@ -406,24 +402,23 @@ namespace NCIndex
 
 
 
-                        allowdsingle.AddRange(sas);
+                        allowdsingle.AddRange(allowedsingleterms);
 
                         stringnums.AddRange(new string[] { "sun", "mon", "thu", "thr", "wen", "fri", "sat"
 ,"one","two","three","four","five","six","seven","eight","nine","ten"
 ,"jan","feb","mar","apr","may","jun","jul","aug","sep","oct","nov","dec"
 ,"january","february","march","april","june","july","august","september","october","november","december"
 });
-                        foreach (string i in sas)
+                        foreach (string term in allowedsingleterms)
                         {
-                            string kkk = i;
-                            allowdsingle.Add(kkk + "s");
+                            allowdsingle.Add(term + "s");
                         }
                     }
                 }
             }
             LogToEventLog(new Exception("done init II"), EventLogEntryType.Error);
         }
-        static string[] saf = new string[] {"model available",
+        static string[] forcedincludeterms = new string[] {"model available",
 "golf course",
 "models open",
 "close to",
@@ -497,7 +492,7 @@ namespace NCIndex
 "deck" 
 };
 
-        static string[] sas = new string[] {"cul-de-sac",
+        static string[] allowedsingleterms = new string[] {"cul-de-sac",
 "exercise",
 "media",
 "model available",
