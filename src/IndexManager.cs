@@ -36,7 +36,7 @@ namespace NCIndex
         private static List<string> lineenders = new List<string>();
         private static List<string> stringnums = new List<string>();
         private static List<string> negatives = new List<string>();
-        private static List<string> allowdsingle = new List<string>();
+        private static List<string> allowedsingle = new List<string>();
         private static List<string> removeiffirst = new List<string>();
         private static bool inited = false;
         private static bool binit = false;
@@ -51,7 +51,7 @@ namespace NCIndex
         public static List<string> CityState = new List<string>();
         public static ServiceHost serviceHost;
         internal static Dictionary<string, IndexReader> Readers = new Dictionary<string, IndexReader>();
-        internal static Dictionary<string, Queue<IndexSearcher>> SearchersQueus = new Dictionary<string, Queue<IndexSearcher>>();
+        internal static Dictionary<string, Queue<IndexSearcher>> SearchersQueues = new Dictionary<string, Queue<IndexSearcher>>();
 
         private Thread tUpdate = null;
         bool stopped = false;
@@ -93,7 +93,7 @@ namespace NCIndex
                 if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\SyncModeTargets.txt"))
                 {
                     EventLog.WriteEntry("Application Error", "NC Index - child role", EventLogEntryType.Error);
-                    (new Thread(new ThreadStart(Updater.UpdateFromaPackage))).Start();
+                    (new Thread(new ThreadStart(Updater.UpdateFromPackage))).Start();
                 }
                 else
                 {
@@ -402,7 +402,7 @@ namespace NCIndex
 
 
 
-                        allowdsingle.AddRange(allowedsingleterms);
+                        allowedsingle.AddRange(allowedsingleterms);
 
                         stringnums.AddRange(new string[] { "sun", "mon", "thu", "thr", "wen", "fri", "sat"
 ,"one","two","three","four","five","six","seven","eight","nine","ten"
@@ -411,7 +411,7 @@ namespace NCIndex
 });
                         foreach (string term in allowedsingleterms)
                         {
-                            allowdsingle.Add(term + "s");
+                            allowedsingle.Add(term + "s");
                         }
                     }
                 }
@@ -901,12 +901,12 @@ namespace NCIndex
                     indexpath = INDEX_DIRlistings + "all_active";
             }
 
-            lock (SearchersQueus)
+            lock (SearchersQueues)
             {
-                if (SearchersQueus.ContainsKey(indexpath) && SearchersQueus[indexpath].Count > 0)
+                if (SearchersQueues.ContainsKey(indexpath) && SearchersQueues[indexpath].Count > 0)
                 {
-                    searcher = SearchersQueus[indexpath].Dequeue();
-                    dbg += "searcher from pool: " + indexpath + " (active:" + active + ", stateid:" + stateid + ", pool: " + SearchersQueus[indexpath].Count + ")<br/>";
+                    searcher = SearchersQueues[indexpath].Dequeue();
+                    dbg += "searcher from pool: " + indexpath + " (active:" + active + ", stateid:" + stateid + ", pool: " + SearchersQueues[indexpath].Count + ")<br/>";
                 }
             }
             if (searcher == null)
@@ -1140,11 +1140,11 @@ namespace NCIndex
             }
             dbg += "<br/>==>dbug time[done]:" + DateTime.Now.Subtract(started).TotalMilliseconds;
             meta.Rows.Add(new object[] { totalhits.ToString(), dbg, fromhit.ToString(), tohit.ToString() });
-            lock (SearchersQueus)
+            lock (SearchersQueues)
             {
-                if (!SearchersQueus.ContainsKey(indexpath))
-                    SearchersQueus.Add(indexpath, new Queue<IndexSearcher>());
-                SearchersQueus[indexpath].Enqueue(searcher);
+                if (!SearchersQueues.ContainsKey(indexpath))
+                    SearchersQueues.Add(indexpath, new Queue<IndexSearcher>());
+                SearchersQueues[indexpath].Enqueue(searcher);
             }
             return result;
         }
@@ -1243,9 +1243,9 @@ namespace NCIndex
                         bestid = RegionZips[words[wi]];
                         if (bestid != currentregionid.ToString())
                         {
-                            string besttateid = RegionID_StateID[bestid];
-                            string beststatetext = RegionsById[besttateid];
-                            string stateabb = StateID_Abbs[besttateid];
+                            string beststateid = RegionID_StateID[bestid];
+                            string beststatetext = RegionsById[beststateid];
+                            string stateabb = StateID_Abbs[beststateid];
                             besttext = "<a href=\\'/" + stateabb + "/" + words[wi] + "\\'>" + beststatetext + ", " + words[wi] + "</a>";
                             return result;
                         }
@@ -1861,7 +1861,7 @@ namespace NCIndex
                     fff = fff.Substring("include ".Length);
                 if (fff.Replace(" ", "").Length == fff.Length)
                 {
-                    if (!allowdsingle.Contains(fff.ToLower().Split("/\\+-.1234567890,.?><=_!@#$%^&*()`~".ToCharArray())[0]))
+                    if (!allowedsingle.Contains(fff.ToLower().Split("/\\+-.1234567890,.?><=_!@#$%^&*()`~".ToCharArray())[0]))
                     {
                         fff = "";
                     }
@@ -1874,13 +1874,13 @@ namespace NCIndex
                     string ps2 = ps[ps.Length - 2];
                     if (ps2.Contains(","))
                     {
-                        if (!allowdsingle.Contains(ps1))
+                        if (!allowedsingle.Contains(ps1))
                         {
                             fff = fff.Substring(0, fff.Length - ps1.Length).Trim(',');
 
                             if (fff.Replace(" ", "").Length == fff.Length)
                             {
-                                if (!allowdsingle.Contains(fff))
+                                if (!allowedsingle.Contains(fff))
                                 {
                                     fff = "";
                                 }
@@ -1894,12 +1894,12 @@ namespace NCIndex
                         string ps220 = ps22[1];
                         if (ps220.Trim().StartsWith(",") || ps120.Trim().EndsWith(","))
                         {
-                            if (!allowdsingle.Contains(ps120.Trim(',')))
+                            if (!allowedsingle.Contains(ps120.Trim(',')))
                             {
                                 fff = fff.Substring(ps120.Length + 1).Trim(',').Trim();
                                 if (fff.Replace(" ", "").Length == fff.Length)
                                 {
-                                    if (!allowdsingle.Contains(fff))
+                                    if (!allowedsingle.Contains(fff))
                                     {
                                         fff = "";
                                     }

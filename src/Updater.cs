@@ -45,7 +45,7 @@ namespace NCIndex
             });
         }
 
-        public static void UpdateFromaPackage()
+        public static void UpdateFromPackage()
         {
             Rounds(folder =>
             {
@@ -121,8 +121,8 @@ namespace NCIndex
             {
                 lock (IndexManager.Readers)
                     IndexManager.Readers.Clear();
-                lock (IndexManager.SearchersQueus)
-                    IndexManager.SearchersQueus.Clear();
+                lock (IndexManager.SearchersQueues)
+                    IndexManager.SearchersQueues.Clear();
             }
             return rebuilt;
         }
