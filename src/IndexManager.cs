@@ -84,7 +84,7 @@ namespace NCIndex
 
                 nettbinding.Security.Transport.ProtectionLevel = System.Net.Security.ProtectionLevel.None;
                 serviceHost = new ServiceHost(typeof(NCIndex));
-                serviceHost.AddServiceEndpoint(typeof(INCIndex), (System.ServiceModel.Channels.Binding)nettbinding, ConfigurationManager.AppSettings["NCTCPLogicURIBase"]);
+                serviceHost.AddServiceEndpoint(typeof(INCIndex), nettbinding, ConfigurationManager.AppSettings["NCTCPLogicURIBase"]);
                 serviceHost.Open();
                 EventLog.WriteEntry("Application Error", "NC Index On", EventLogEntryType.Error);
                 (new Thread(new ThreadStart(InitServer))).Start();
@@ -791,7 +791,7 @@ namespace NCIndex
                 StringBuilder fields = new StringBuilder();
                 for (int f = 0; f < doc.Fields.Count; f++)
                 {
-                    Field field = (Field)docfields[f];
+                    IIndexableField field = docfields[f];
                     if (i < tohit)
                     {
                         fields.Append("\"");
@@ -1114,7 +1114,7 @@ namespace NCIndex
                 fields.Clear();
                 for (int f = 0; f < doc.Fields.Count; f++)
                 {
-                    Field field = (Field)docfields[f];
+                    IIndexableField field = docfields[f];
                     if (i < tohit)
                     {
                         fields.Append("\"");
@@ -1538,14 +1538,14 @@ namespace NCIndex
             }
             if (result.ContainsKey(besttext))
                 result.Remove(besttext);
-            Dictionary<string, int> rrrrrr = result.OrderByDescending(entry => entry.Value).ToDictionary(pair => pair.Key, pair => pair.Value);
-            if (besttext == "" && rrrrrr.Count > 0)
+            Dictionary<string, int> sorted = result.OrderByDescending(entry => entry.Value).ToDictionary(pair => pair.Key, pair => pair.Value);
+            if (besttext == "" && sorted.Count > 0)
             {
-                besttext = rrrrrr.First<KeyValuePair<string, int>>().Key;
+                besttext = sorted.First().Key;
                 bestid = "-1";
-                rrrrrr.Remove(besttext);
+                sorted.Remove(besttext);
             }
-            return rrrrrr;
+            return sorted;
         }
 
 
