@@ -201,9 +201,10 @@ namespace NCIndex
                 ServiceTests.WriteExports(folder);
                 using (ZipArchive package = ZipFile.Open(Path.Combine(folder, "package.zip"), ZipArchiveMode.Create))
                     foreach (string export in new[] { "listing.xml", "agent.xml", "office.xml" })
+                    {
                         package.CreateEntryFromFile(Path.Combine(folder, export), export);
-                foreach (string export in new[] { "listing.xml", "agent.xml", "office.xml" })
-                    File.Delete(Path.Combine(folder, export));
+                        File.Delete(Path.Combine(folder, export));
+                    }
             }))
             {
                 child.WaitFor(() => !File.Exists(Path.Combine(child.Folder, "package.zip")));
